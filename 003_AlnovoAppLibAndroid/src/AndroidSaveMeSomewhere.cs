@@ -1,0 +1,52 @@
+using System;
+using Android.Content;
+using Alnovo.App.PCL.Interfaces;
+using Xamarin.Essentials;
+
+namespace Alnovo.App.Lib.Android
+{
+    public class AndroidSaveMeSomewhere : ISaveDownloadSomewhere
+    {
+        static string __TheFileDataString;
+        public string TheFileDataString
+        {
+            get => __TheFileDataString;
+            set => __TheFileDataString = value;
+        }
+
+        static bool __TheFileDataIsBase64;
+        public bool TheFileDataIsBase64
+        {
+            get => __TheFileDataIsBase64;
+            set => __TheFileDataIsBase64 = value;
+        }
+
+        public event EventHandler SaveFailed;
+
+        public void OnSaveFailed()
+        {
+            SaveFailed?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void SaveMe(string fileName, string mimeType, bool isBase64String, string data)
+        {
+            TheFileDataString = data;
+            TheFileDataIsBase64 = isBase64String;
+
+            try
+            {
+                var intent = new Intent(Intent.ActionCreateDocument);
+                intent.AddCategory(Intent.CategoryOpenable);
+                intent.PutExtra(Intent.ExtraTitle, fileName);
+                intent.SetType(mimeType);
+
+                var requestCode = 1;
+                Platform.CurrentActivity.StartActivityForResult(intent, requestCode);
+            }
+            catch
+            {
+                OnSaveFailed();
+            }
+        }
+    }
+}

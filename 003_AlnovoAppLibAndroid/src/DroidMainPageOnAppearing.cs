@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using Android.OS;
+using Alnovo.App.Lib.Android;
+using Alnovo.App.PCL.Interfaces;
+
+namespace Alnovo.App.Lib.Android
+{
+    /// <summary>
+    /// Runs the processing needed when the main page appears.
+    /// </summary>
+    public class DroidMainPageOnAppearing : IMainPageOnAppearing
+    {
+        public void DoProcessing()
+        {
+            try
+            {
+                DeletePreviouslyCreatedCameraFiles();
+            }
+            catch
+            {
+                Console.WriteLine("DroidMainPageOnAppearing FAILURE");
+            }
+        }
+
+        /// <summary>
+        /// We have to do this to remove image files we took earlier
+        /// </summary>
+        private void DeletePreviouslyCreatedCameraFiles()
+        {
+            string appSpecificString = HybridWebViewRenderer.IMAGE_FILE_PREFIX;
+
+            var env = global::Android.OS.Environment.GetExternalStoragePublicDirectory("");
+
+            var rootFile = new Java.IO.File(env?.ToString() + Java.IO.File.Separator
+                                       + global::Android.OS.Environment.DirectoryPictures
+                             + Java.IO.File.Separator);
+
+            var files = rootFile.ListFiles();
+
+            if (files != null)
+            {
+                var fileListing = new List<Java.IO.File>();
+
+                for (var i = 0; i < files.Length; i++)
+                {
+                    if (files[i].Name.StartsWith(appSpecificString))
+                    {
+                        fileListing.Add(files[i]);
+                    }
+                }
+
+                if (fileListing.Count > 0)
+                {
+                    Console.WriteLine("lkjlk");
+
+                    fileListing.ForEach(a => a.Delete());
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Alnovo.App.PCL.Interfaces
+{
+    public class SecurityEventArgs : EventArgs
+    {
+        public string Status { get; set; }
+    }
+}
