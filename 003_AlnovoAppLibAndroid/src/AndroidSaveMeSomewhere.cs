@@ -3,6 +3,8 @@ using Android.Content;
 using Alnovo.App.PCL.Interfaces;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Alnovo.App.Lib.Android.AndroidSaveMeSomewhere))]
+
 namespace Alnovo.App.Lib.Android
 {
     public class AndroidSaveMeSomewhere : ISaveDownloadSomewhere

@@ -8,6 +8,8 @@ using Alnovo.App.Lib.Android.HardwareSecurity;
 using Alnovo.App.PCL.Interfaces;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Alnovo.App.Lib.Android.DeviceInfo))]
+
 namespace Alnovo.App.Lib.Android
 {
     [Preserve(AllMembers = true)]

@@ -4,6 +4,8 @@ using Android.OS;
 using Alnovo.App.Lib.Android;
 using Alnovo.App.PCL.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Alnovo.App.Lib.Android.DroidMainPageOnAppearing))]
+
 namespace Alnovo.App.Lib.Android
 {
     /// <summary>
@@ -30,11 +32,9 @@ namespace Alnovo.App.Lib.Android
         {
             string appSpecificString = HybridWebViewRenderer.IMAGE_FILE_PREFIX;
 
-            var env = global::Android.OS.Environment.GetExternalStoragePublicDirectory("");
-
-            var rootFile = new Java.IO.File(env?.ToString() + Java.IO.File.Separator
-                                       + global::Android.OS.Environment.DirectoryPictures
-                             + Java.IO.File.Separator);
+            // The camera writes into the app's own pictures folder (see HybridWebChromeClient).
+            var rootFile = global::Android.App.Application.Context.GetExternalFilesDir(
+                global::Android.OS.Environment.DirectoryPictures);
 
             var files = rootFile.ListFiles();
 

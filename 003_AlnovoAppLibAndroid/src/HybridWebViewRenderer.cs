@@ -15,6 +15,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(HybridWebView), typeof(Alnovo.App.Lib.Android.HybridWebViewRenderer))]
+
 namespace Alnovo.App.Lib.Android
 {
     public class EnterFullScreenRequestedEventArgs : EventArgs

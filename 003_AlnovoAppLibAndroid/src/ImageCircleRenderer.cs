@@ -9,6 +9,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(CircleView), typeof(Alnovo.App.Lib.Android.ImageCircleRenderer))]
+
 namespace Alnovo.App.Lib.Android
 {
     [Preserve(AllMembers = true)]

@@ -6,11 +6,6 @@ namespace Alnovo.App.PCL
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MainPage : ContentPage
     {
-        public MainPage()
-        {
-            InitializeComponent();
-        }
-
 		protected override void OnSizeAllocated(double width, double height)
 		{
 			// The base call runs first so the page's own layout handling still happens before the

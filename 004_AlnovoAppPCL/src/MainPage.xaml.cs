@@ -26,6 +26,7 @@ namespace Alnovo.App.PCL
             // Must come after InitializeComponent, because it uses the buttons that the XAML
             // creates.
             InitialiseAnimations();
+            BindableLayout.SetItemTemplate(usersList, CreateUserTemplate());
 
             viewModel = new LoginViewModel(Navigation);
             viewModel.ErrorEnteringPin += Handle_OnErrorEnteringPin;

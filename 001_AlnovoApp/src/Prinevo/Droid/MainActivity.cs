@@ -95,6 +95,8 @@ namespace Alnovo.App.Prinevo.Droid
             // Application.Current, which is read just below, exists only once the shared app has
             // been created here.
             LoadApplication(new PCL.App());
+            // Biometric prompts need the activity.
+            Alnovo.App.Lib.Android.DeviceInfo.InitialiseFromActivity(this);
 
             // Apply theme changes based on current theme
             UpdateTheme(Xamarin.Forms.Application.Current.RequestedTheme);

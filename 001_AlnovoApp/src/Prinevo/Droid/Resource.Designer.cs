@@ -11,6 +11,40 @@ namespace Alnovo.App.Prinevo.Droid {
 			}
 		}
 		
+		public partial class Color {
+			
+			public const int colorPrimaryDark = 2131034113;
+			
+			private Color() {
+			}
+		}
+		
+		public partial class Drawable {
+			
+			public const int tabicon_PolicyDocuments = 2131165184;
+			
+			private Drawable() {
+			}
+		}
+		
+		public partial class Layout {
+			
+			public const int activity_splash = 2131427328;
+			
+			private Layout() {
+			}
+		}
+		
+		public partial class Style {
+			
+			public const int MainThemeDark = 2131689472;
+			
+			public const int MainThemeLight = 2131689473;
+			
+			private Style() {
+			}
+		}
+		
 		public class Xml {
 			
 			public const int image_share_filepaths = 2131820544;

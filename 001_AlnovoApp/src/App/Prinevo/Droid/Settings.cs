@@ -1,10 +1,12 @@
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(Alnovo.App.App.Prinevo.Droid.Settings))]
+
 namespace Alnovo.App.App.Prinevo.Droid
 {
     public class Settings : Alnovo.App.PCL.Core.DefaultSettings
     {
-        public override string Host => "https://client.portal.example/";
+        public override string Host => System.Environment.GetEnvironmentVariable("ALNOVO_HOST") ?? "https://client.portal.example/";
         public override string ServiceName => "Si Client Hub";
         public override ResourceDictionary Resources
         {
