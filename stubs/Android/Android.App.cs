@@ -184,11 +184,12 @@ namespace Android.App
         public string ContentLayout { get; private set; }
         public bool IsFinished { get; private set; }
         public bool IsResumed { get; private set; }
+        public bool IsStopped { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
-        protected virtual void OnResume() { IsResumed = true; }
-        protected virtual void OnPause() { IsResumed = false; }
+        protected virtual void OnResume() { }
+        protected virtual void OnPause() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
         protected virtual void OnNewIntent(Intent intent) { }
@@ -218,18 +219,18 @@ namespace Android.App
                 if (IsFinished) return;
                 bool wasTop = AndroidOs.Current == this;
                 PerformDestroy();
-                if (wasTop) AndroidOs.Current?.PerformResume(restart: true);
+                if (wasTop) AndroidOs.Current?.PerformResume();
             });
         }
 
         // Driven by AndroidOs, as the activity manager drives an app's activities.
-        internal void PerformCreate() { OnCreate(null); OnStart(); OnResume(); }
-        internal void PerformPause() { if (IsResumed) OnPause(); }
-        internal void PerformStop() { PerformPause(); OnStop(); }
-        internal void PerformResume(bool restart) { if (restart) OnStart(); if (!IsResumed) OnResume(); }
-        internal void PerformNewIntent(Intent intent) => OnNewIntent(intent);
-        internal void PerformActivityResult(int requestCode, Result result, Intent data) => OnActivityResult(requestCode, result, data);
-        internal void PerformDestroy()
+        public void PerformCreate() { OnCreate(null); OnStart(); OnResume(); IsResumed = true; }
+        public void PerformPause() { if (IsResumed) { OnPause(); IsResumed = false; } }
+        public void PerformStop() { PerformPause(); if (!IsStopped) { OnStop(); IsStopped = true; } }
+        public void PerformResume() { if (IsStopped) { OnStart(); IsStopped = false; } if (!IsResumed) { OnResume(); IsResumed = true; } }
+        public void PerformNewIntent(Intent intent) => OnNewIntent(intent);
+        public void PerformActivityResult(int requestCode, Result result, Intent data) => OnActivityResult(requestCode, result, data);
+        public void PerformDestroy()
         {
             PerformStop();
             OnDestroy();

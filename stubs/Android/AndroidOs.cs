@@ -180,7 +180,7 @@ namespace Android.App
                     if (existing == previous) existing.PerformPause();
                     foreach (var above in Activities.SkipWhile(a => a != existing).Skip(1).ToList()) above.PerformDestroy();
                     existing.PerformNewIntent(intent);
-                    existing.PerformResume(restart: existing != previous);
+                    existing.PerformResume();
                     return;
                 }
                 previous?.PerformPause();

@@ -344,6 +344,7 @@ namespace Xamarin.Forms.Platform.Android
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>, IWebViewDelegate
     {
         public const string AssetBaseUrl = "file:///android_asset/";
+        bool ignoreSourceChanges;
 
         public WebViewRenderer(Context context) : base(context) { }
         protected override global::Android.Webkit.WebView CreateNativeControl() => new global::Android.Webkit.WebView(Context);
@@ -372,7 +373,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == WebView.SourceProperty.PropertyName) Load();
+            if (e.PropertyName == WebView.SourceProperty.PropertyName && !ignoreSourceChanges) Load();
         }
 
         void Load() => Element.Source?.Load(this);
@@ -398,6 +399,10 @@ namespace Xamarin.Forms.Platform.Android
 
         internal void SendNavigated(string url, WebNavigationResult result)
         {
+            // The element's source follows the page shown, without loading it again.
+            ignoreSourceChanges = true;
+            ((IElementController)Element).SetValueFromRenderer(WebView.SourceProperty, new UrlWebViewSource { Url = url });
+            ignoreSourceChanges = false;
             ((IWebViewController)Element).CanGoBack = Control.CanGoBack();
             Element.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, result));
         }

@@ -202,7 +202,7 @@ namespace Alnovo.App.PCL.Core
                                 }
                             }
 
-                            var urlExt = new Uri(url.AbsoluteUri.Replace(url.AbsolutePath, path));
+                            var urlExt = new Uri(url.AbsoluteUri.Replace(url.PathAndQuery, path));
                             
                             // Only scheme, host and path are logged, so the token in the query
                             // stays out of the log.
