@@ -199,7 +199,7 @@ namespace Portal
         {
             var challenge = new Challenge { Account = account };
             if (account.MemorableWord != null)
-                challenge.Positions = Enumerable.Range(1, account.MemorableWord.Length).OrderBy(_ => RandomNumberGenerator.GetInt32(int.MaxValue)).Take(3).ToList();
+                challenge.Positions = Enumerable.Range(1, account.MemorableWord.Length).OrderBy(_ => RandomNumberGenerator.GetInt32(int.MaxValue)).Take(3).OrderBy(p => p).ToList();
             var token = Random(32);
             challenges[token] = challenge;
             return new Reg { MfaType = account.MemorableWord != null ? "MemorableWord" : "Authenticator", MfaToken = token, LetterPositions = challenge.Positions };

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Linq;
+using Device;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Alnovo.App.Tests
+{
+    /// <summary>The portal stand-in on a free loopback port, and phones started against it.</summary>
+    public static class TestApp
+    {
+        public static readonly string AuditLog = Path.Combine(Path.GetTempPath(), "alnovo-tests-" + Guid.NewGuid().ToString("N"), "audit.log");
+        static readonly Lazy<string> host = new Lazy<string>(() =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(AuditLog));
+            var app = Portal.PortalServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--audit", AuditLog });
+            app.StartAsync().GetAwaiter().GetResult();
+            return app.Urls.First() + "/";
+        });
+
+        
+
+        public static string Host
+        {
+            get
+            {
+                Environment.SetEnvironmentVariable("ALNOVO_HOST", host.Value);
+                return host.Value;
+            }
+        }
+
+        public static string NewDataDir() => Path.Combine(Path.GetTempPath(), "alnovo-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Starts the app as the phone does and waits for its first screen.</summary>
+        public static Phone Start(string app = "prinevo", string data = null, bool fingerprint = false, bool face = false)
+        {
+            _ = Host;
+            var phone = new Phone();
+            phone.Boot(app, data ?? NewDataDir(), fingerprint, face);
+            phone.WaitForApp();
+            return phone;
+        }
+
+        /// <summary>Registers alice (no second factor) with a PIN; the phone ends in the web host.</summary>
+        public static string RegisterAlice(Phone phone, string pin = "123456", string option = null)
+        {
+            phone.Run("tap Register this device");
+            phone.Run("type usernameEntry alice");
+            phone.Run("type passwordEntry alice-pass-1");
+            phone.Run("tap Log in");
+            phone.Run("type newPinEntry " + pin);
+            phone.Run("type confirmPinEntry " + pin);
+            return phone.Run("tap Register");
+        }
+
+        public static string EnterPin(Phone phone, string pin)
+        {
+            string screen = null;
+            foreach (var digit in pin) screen = phone.Run("tap circleButton_" + digit);
+            return screen;
+        }
+    }
+}
