@@ -235,17 +235,18 @@ namespace Xamarin.Forms.Platform.Android
                 page.SendAppearing();
             }
             Enable(page);
-            foreach (var gone in renderers.Keys.Where(e => !IsShown(e)).ToList())
+            // A renderer goes with its element once that has left the app (a page popped).
+            foreach (var gone in renderers.Keys.Where(e => !IsAttached(e)).ToList())
             {
                 renderers[gone].Dispose();
                 renderers.Remove(gone);
             }
         }
 
-        bool IsShown(Element element)
+        bool IsAttached(Element element)
         {
-            for (var e = element; e != null; e = e.Parent) if (e == shown) return true;
-            return false;
+            while (element.Parent != null) element = element.Parent;
+            return element == application;
         }
 
         void Enable(Element element)
