@@ -117,7 +117,9 @@ namespace Alnovo.App.Tests
             for (var i = 0; i < 5; i++) screen = phone.Run("tap Si Client Hub");
 
             Assert.Contains("alert: Log sent.", screen);
-            Assert.Contains("Log for Si Client Hub app:", File.ReadAllText(TestApp.AuditLog));
+            var log = File.ReadAllText(TestApp.AuditLog);
+            Assert.Contains("Log for Si Client Hub app:", log);
+            Assert.Contains("INFO PushNotificationToken received: ", log);
         }
     }
 }
