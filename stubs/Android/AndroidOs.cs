@@ -23,7 +23,6 @@ namespace Android.App
         int busy, operations;
         public Thread Thread { get; }
         public event Action AfterEach;
-        public readonly List<Exception> Errors = new List<Exception>();
 
         public MainLooper()
         {
@@ -37,7 +36,7 @@ namespace Android.App
             foreach (var (action, quiet) in queue.GetConsumingEnumerable())
             {
                 try { action(); AfterEach?.Invoke(); }
-                catch (Exception e) { lock (Errors) Errors.Add(e); Console.Error.WriteLine("E/AndroidRuntime: " + e); }
+                catch (Exception e) { Console.Error.WriteLine("E/AndroidRuntime: " + e); }
                 finally { if (!quiet) Interlocked.Decrement(ref busy); }
             }
         }
@@ -107,7 +106,6 @@ namespace Android.App
         public static Xamarin.Forms.OSAppTheme Theme { get; set; } = Xamarin.Forms.OSAppTheme.Light;
         /// <summary>The biometric prompt on screen, answered by a finger or a face.</summary>
         public static AndroidX.Biometric.BiometricPrompt PendingPrompt { get; set; }
-        public static Application Application { get; set; }
 
         public static void Boot(Assembly appAssembly, string dataDir, IEnumerable<string> features)
         {
@@ -116,7 +114,7 @@ namespace Android.App
             Directory.CreateDirectory(DataDir);
             Features.Clear(); Features.UnionWith(features);
             Activities.Clear(); Notifications.Clear(); OpenedOutside.Clear(); Broadcasts.Clear();
-            PendingResult = null; PendingPrompt = null; Application = null;
+            PendingResult = null; PendingPrompt = null;
             Theme = Xamarin.Forms.OSAppTheme.Light;
             var manifest = ReadResource("Properties/AndroidManifest.xml");
             XNamespace android = "http://schemas.android.com/apk/res/android";

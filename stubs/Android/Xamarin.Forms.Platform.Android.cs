@@ -167,7 +167,6 @@ namespace Xamarin.Forms.Platform.Android
         public global::Android.Graphics.Color StatusBarColor { get; private set; }
         public Page ShownPage => shown;
         public IReadOnlyDictionary<Element, IVisualElementRenderer> Renderers => renderers;
-        public Application FormsApplication => application;
 
         protected void LoadApplication(Application application)
         {
@@ -377,17 +376,19 @@ namespace Xamarin.Forms.Platform.Android
             if (e.PropertyName == WebView.SourceProperty.PropertyName && !ignoreSourceChanges) Load();
         }
 
-        void Load() => Element.Source?.Load(this);
+        void Load()
+        {
+            Control.Cookies = Element.Cookies ?? Control.Cookies;
+            Element.Source?.Load(this);
+        }
 
         public void LoadHtml(string html, string baseUrl)
         {
-            Control.Cookies = Element.Cookies ?? Control.Cookies;
             Control.LoadDataWithBaseURL(baseUrl ?? AssetBaseUrl, html, "text/html", "UTF-8", null);
         }
 
         public void LoadUrl(string url)
         {
-            Control.Cookies = Element.Cookies ?? Control.Cookies;
             if (!SendNavigatingCanceled(url)) Control.LoadUrl(url);
         }
 

@@ -45,8 +45,8 @@ namespace Device
                 var appType = assembly.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ApplicationAttribute>() != null);
                 if (appType != null)
                 {
-                    AndroidOs.Application = (Android.App.Application)Activator.CreateInstance(appType, IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
-                    AndroidOs.Application.OnCreate();
+                    var application = (Android.App.Application)Activator.CreateInstance(appType, IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
+                    application.OnCreate();
                 }
             });
             var launcher = assembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);

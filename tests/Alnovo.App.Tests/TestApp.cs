@@ -45,7 +45,7 @@ namespace Alnovo.App.Tests
         }
 
         /// <summary>Registers alice (no second factor) with a PIN; the phone ends in the web host.</summary>
-        public static string RegisterAlice(Phone phone, string pin = "123456", string option = null)
+        public static string RegisterAlice(Phone phone, string pin = "123456")
         {
             phone.Run("tap Register this device");
             phone.Run("type usernameEntry alice");

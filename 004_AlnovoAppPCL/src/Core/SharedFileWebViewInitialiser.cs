@@ -10,14 +10,13 @@ namespace Alnovo.App.PCL.Core
     /// </summary>
     public class SharedFileWebViewInitialiser : IWebViewInitialiser
     {
-        readonly ISharedFileLoader loader;
+        readonly WebViewUpload upload;
 
         public DefaultWebViewInitialiser DefaultInitialiser { get; }
 
         public SharedFileWebViewInitialiser(ISharedFileLoader loader, List<string> internalDomains, DeviceRegistrationModel currentUser, string pin)
         {
-            this.loader = loader;
-            var upload = new WebViewUpload(loader);
+            upload = new WebViewUpload(loader);
             DefaultInitialiser = new DefaultWebViewInitialiser(internalDomains, currentUser, pin, upload.GetUploadingUri().PathAndQuery);
         }
 
@@ -27,7 +26,6 @@ namespace Alnovo.App.PCL.Core
 
             // As in App.OnResume: the initialiser's handler comes back once the upload is handed on.
             webView.Navigated -= DefaultInitialiser.WebView_Navigated;
-            var upload = new WebViewUpload(loader);
             upload.RegisterUploadHandler(webView, DefaultInitialiser.WebView_Navigated);
         }
     }
