@@ -1,13 +1,14 @@
 // Stand-in for Android's WebView (Android.Webkit): it loads pages with HTTP (the element's cookies
-// kept), runs a page's onload form submission, reports each page to its WebViewClient, records the
-// scripts evaluated on it (there is no JavaScript engine: each evaluates to null) and hands
-// file-chooser requests to its WebChromeClient.
+// kept), runs a page's onload form submission, reports each page to its WebViewClient, shows the
+// scripts evaluated on it (there is no JavaScript engine: each evaluates to null), hands
+// file-chooser requests to its WebChromeClient and shows the files the page receives.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Android.App;
 using Android.Content;
 
 namespace Android.Webkit
@@ -71,9 +72,6 @@ namespace Android.Webkit
         public WebViewClient Client { get; private set; }
         public WebChromeClient ChromeClient { get; private set; }
         public Dictionary<string, Java.Lang.Object> JavascriptInterfaces { get; } = new Dictionary<string, Java.Lang.Object>();
-        public List<string> Scripts { get; } = new List<string>();
-        /// <summary>What the page chose in its file chooser.</summary>
-        public List<string> ChosenFiles { get; } = new List<string>();
         /// <summary>A view the page shows full screen (a video), until it asks to leave.</summary>
         public Views.View CustomView { get; private set; }
 
@@ -126,13 +124,13 @@ namespace Android.Webkit
 
         public void EvaluateJavascript(string script, IValueCallback resultCallback)
         {
-            Scripts.Add(script);
+            AndroidOs.Shown.Add("page script: " + (script.Length > 110 ? script.Substring(0, 110) + "..." : script).Replace('\n', ' '));
             resultCallback?.OnReceiveValue(new Java.Lang.String("null"));
         }
 
         /// <summary>The page asks for a file (an input of type file).</summary>
         public void ShowFileChooser(bool multiple) =>
-            ChromeClient?.OnShowFileChooser(this, new FileCallback(this), new WebChromeClient.FileChooserParams(multiple ? ChromeFileChooserMode.OpenMultiple : ChromeFileChooserMode.Open));
+            ChromeClient?.OnShowFileChooser(this, new FileCallback(), new WebChromeClient.FileChooserParams(multiple ? ChromeFileChooserMode.OpenMultiple : ChromeFileChooserMode.Open));
 
         /// <summary>A video on the page goes full screen, or leaves it.</summary>
         public void ShowCustomView(bool show)
@@ -143,10 +141,8 @@ namespace Android.Webkit
 
         class FileCallback : Java.Lang.Object, IValueCallback
         {
-            readonly WebView view;
-            public FileCallback(WebView view) { this.view = view; }
             public void OnReceiveValue(Java.Lang.Object value) =>
-                view.ChosenFiles.Add(value is Java.Lang.JavaArray uris ? string.Join(" ", uris.Items.Select(u => u.ToString())) : "(none)");
+                AndroidOs.Shown.Add("page got files: " + (value is Java.Lang.JavaArray uris ? string.Join(" ", uris.Items.Select(u => u.ToString())) : "(none)"));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Android operating system that the app runs on: the main thread (looper), the
 // activity manager, the device's storage folder, its sensors, posted notifications, permission
-// state, addresses opened outside the app and resources read from the app's Resources/ folder.
+// state (kept in its storage), addresses opened outside the app, lines the screen shows once and
+// resources read from the app's Resources/ folder.
 // stubs/Device (the phone) starts it and reads what it shows.
 using System;
 using System.Collections.Concurrent;
@@ -96,11 +97,15 @@ namespace Android.App
         public static HashSet<string> Features { get; } = new HashSet<string>();
         public static HashSet<string> DeclaredPermissions { get; } = new HashSet<string>();
         public static HashSet<string> GrantedPermissions { get; } = new HashSet<string>();
+        /// <summary>Granted permissions are kept in the device's storage.</summary>
+        public static string GrantsFile => Path.Combine(DataDir, "permissions_granted");
         public static List<Activity> Activities { get; } = new List<Activity>();
         public static Activity Current => Activities.LastOrDefault();
         public static PendingResult PendingResult { get; set; }
         public static List<PostedNotification> Notifications { get; } = new List<PostedNotification>();
         public static List<string> OpenedOutside { get; } = new List<string>();
+        /// <summary>Lines the screen shows once: permission dialogs, what a page was handed.</summary>
+        public static List<string> Shown { get; } = new List<string>();
         public static List<Intent> Broadcasts { get; } = new List<Intent>();
         public static List<string> Log { get; } = new List<string>();
         public static Xamarin.Forms.OSAppTheme Theme { get; set; } = Xamarin.Forms.OSAppTheme.Light;
@@ -113,7 +118,7 @@ namespace Android.App
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(DataDir);
             Features.Clear(); Features.UnionWith(features);
-            Activities.Clear(); Notifications.Clear(); OpenedOutside.Clear(); Broadcasts.Clear();
+            Activities.Clear(); Notifications.Clear(); OpenedOutside.Clear(); Shown.Clear(); Broadcasts.Clear();
             PendingResult = null; PendingPrompt = null;
             Theme = Xamarin.Forms.OSAppTheme.Light;
             var manifest = ReadResource("Properties/AndroidManifest.xml");
@@ -121,6 +126,8 @@ namespace Android.App
             PackageName = (string)manifest.Root.Attribute("package");
             DeclaredPermissions.Clear(); GrantedPermissions.Clear();
             DeclaredPermissions.UnionWith(manifest.Root.Elements("uses-permission").Select(e => (string)e.Attribute(android + "name")));
+            if (File.Exists(GrantsFile)) GrantedPermissions.UnionWith(File.ReadAllLines(GrantsFile));
+            Plugin.FirebasePushNotification.CrossFirebasePushNotification.Reset();
             Looper = new MainLooper();
         }
 

@@ -55,11 +55,17 @@ namespace AndroidX.Core.App
 {
     public static class ActivityCompat
     {
-        /// <summary>The user allows what the manifest declares; the answer comes back later.</summary>
+        /// <summary>The system dialog: the user allows what the manifest declares, which is kept;
+        /// the answer comes back later.</summary>
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
             var results = permissions.Select(p => AndroidOs.DeclaredPermissions.Contains(p) ? Permission.Granted : Permission.Denied).ToArray();
-            foreach (var p in permissions.Where(AndroidOs.DeclaredPermissions.Contains)) AndroidOs.GrantedPermissions.Add(p);
+            var granted = permissions.Where(AndroidOs.DeclaredPermissions.Contains).ToList();
+            var denied = permissions.Except(granted).ToList();
+            AndroidOs.Shown.Add("permissions asked: " + string.Join(" ", new[] { (granted, " (granted)"), (denied, " (denied)") }
+                .Where(a => a.Item1.Count > 0).Select(a => string.Join(" ", a.Item1) + a.Item2)));
+            AndroidOs.GrantedPermissions.UnionWith(granted);
+            System.IO.File.WriteAllLines(AndroidOs.GrantsFile, AndroidOs.GrantedPermissions);
             AndroidOs.Looper.Enqueue(() => activity.PerformPermissionsResult(requestCode, permissions, results));
         }
     }

@@ -39,6 +39,7 @@ namespace Plugin.FirebasePushNotification
     {
         static FirebasePushNotificationManager current;
         public static IFirebasePushNotification Current => current ?? (current = new FirebasePushNotificationManager());
+        /// <summary>A new process: the app subscribes again.</summary>
         internal static void Reset() => current = null;
     }
 
@@ -56,7 +57,6 @@ namespace Plugin.FirebasePushNotification
         /// <summary>Registers the device; a new token (or a reset) is reported through OnTokenRefresh.</summary>
         public static void Initialize(Context context, bool resetToken, bool createDefaultNotificationChannel = true, bool autoRegistration = true)
         {
-            CrossFirebasePushNotification.Reset();
             var manager = (FirebasePushNotificationManager)CrossFirebasePushNotification.Current;
             if (!resetToken && manager.Token != null) return;
             File.WriteAllText(TokenFile, Guid.NewGuid().ToString("N"));

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.App;
 using Android.Content;
@@ -25,7 +26,8 @@ namespace Device
             ["jaltenia"] = "Alnovo.App.Jaltenia.Droid",
         };
 
-        int openedShown;
+        int openedShown, linesShown;
+        Android.Webkit.WebView fullScreen;
 
         public MainLooper Looper => AndroidOs.Looper;
         public FormsAppCompatActivity FormsActivity => AndroidOs.Current as FormsAppCompatActivity;
@@ -102,6 +104,12 @@ namespace Device
         string Command(string verb, string rest)
         {
             var activity = AndroidOs.Current;
+            // An alert or the biometric prompt covers the screen behind it.
+            if (verb == "tap" || verb == "type" || verb == "navigate" || verb == "choosefile")
+            {
+                if (Xamarin.Forms.Forms.PendingAlert != null) return "error: an alert is open";
+                if (AndroidOs.PendingPrompt != null) return "error: the biometric prompt is open";
+            }
             switch (verb)
             {
                 case "tap": return Tap(rest);
@@ -148,8 +156,9 @@ namespace Device
                         return null;
                     }
                 case "push":
-                    FirebasePushNotificationManager.Deliver(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                        .Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => (object)(p.Length > 1 ? p[1] : "")));
+                    // A value runs to the next " KEY=".
+                    FirebasePushNotificationManager.Deliver(Regex.Matches(rest, @"([^\s=]+)=(.*?)(?=\s+[^\s=]+=|$)")
+                        .ToDictionary(m => m.Groups[1].Value, m => (object)m.Groups[2].Value));
                     return null;
                 case "notification":
                     {
@@ -165,6 +174,15 @@ namespace Device
                         var web = WebView();
                         if (web == null) return "error: no web view on screen";
                         web.ShowFileChooser(rest == "multiple");
+                        return null;
+                    }
+                case "video":
+                    {
+                        // The page's video enters or leaves full screen through the chrome client.
+                        var web = rest == "exit" ? fullScreen : WebView();
+                        if (web == null) return rest == "exit" ? "error: no video is full screen" : "error: no web view on screen";
+                        web.ShowCustomView(rest != "exit");
+                        fullScreen = rest == "exit" ? null : web;
                         return null;
                     }
                 case "fingerprint":
@@ -307,6 +325,8 @@ namespace Device
                 foreach (var url in AndroidOs.OpenedOutside.Skip(openedShown)) s.AppendLine("opened outside: " + url);
                 openedShown = AndroidOs.OpenedOutside.Count;
             }
+            foreach (var line in AndroidOs.Shown.Skip(linesShown)) s.AppendLine(line);
+            linesShown = AndroidOs.Shown.Count;
             return s.ToString().TrimEnd();
         }
 

@@ -1,5 +1,5 @@
 using System.IO;
-using System.Linq;
+using System.Text.RegularExpressions;
 using Alnovo.App.PCL.Controls;
 using Xamarin.Forms;
 using Xunit;
@@ -22,7 +22,7 @@ namespace Alnovo.App.Tests
             using var phone = LoggedIn();
             Assert.Contains("web: https://client.portal.example/Home/Messaging/5", phone.Run("open https://client.portal.example/Home/Messaging/5"));
 
-            Assert.Contains("notification: Hello: New", phone.Run("push ApplicationUrl=https://client.portal.example/Home/Messaging/7 title=Hello body=New"));
+            Assert.Contains("notification: Hello: You have a new message", phone.Run("push ApplicationUrl=https://client.portal.example/Home/Messaging/7 title=Hello body=You have a new message"));
             var opened = phone.Run("notification");
             Assert.Contains("web: https://client.portal.example/Home/Messaging/7", opened);
             Assert.DoesNotContain("notification:", opened);
@@ -71,10 +71,9 @@ namespace Alnovo.App.Tests
             File.WriteAllBytes(small, new byte[] { 37, 80, 68, 70 });
             phone.Run("share " + small);
             phone.Run("tap Log in again");
-            Assert.Contains("web: " + TestApp.Host + "Documents/Documents/Upload", TestApp.EnterPin(phone, "123456"));
-
-            var handed = phone.WebView().Scripts.Single(s => s.Contains("_mi_shared_file"));
-            Assert.Contains("\"FileName\":\"letter.pdf\",\"FileContent\":\"JVBERg==\"", handed);
+            var upload = TestApp.EnterPin(phone, "123456");
+            Assert.Contains("web: " + TestApp.Host + "Documents/Documents/Upload", upload);
+            Assert.Contains("page script: (function() {if (_mi_shared_file) { _mi_shared_file = {\"FileName\":\"letter.pdf\",\"FileContent\":\"JVBERg==\"", upload);
             Assert.Null(new Alnovo.App.Lib.Android.Services.SharedFileLoader().SharedFile);
         }
 
@@ -82,15 +81,9 @@ namespace Alnovo.App.Tests
         public void A_video_goes_full_screen_and_back()
         {
             using var phone = LoggedIn();
-            var web = phone.WebView();
 
-            phone.Looper.Run(() => web.ShowCustomView(true));
-            phone.WaitIdle();
-            Assert.Contains("full screen view", phone.Screen());
-
-            phone.Looper.Run(() => web.ShowCustomView(false));
-            phone.WaitIdle();
-            Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", phone.Screen());
+            Assert.Contains("full screen view", phone.Run("video full"));
+            Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", phone.Run("video exit"));
         }
 
         [Fact]
@@ -98,11 +91,9 @@ namespace Alnovo.App.Tests
         {
             using var phone = LoggedIn();
             Assert.Contains("waiting for: android.intent.action.CHOOSER Image Chooser", phone.Run("choosefile multiple"));
-            phone.Run("result ok");
-
-            var chosen = phone.WebView().ChosenFiles.Single();
-            Assert.StartsWith("content://com.alnovo.prinevo.provider/sdcard/Android/data/com.alnovo.prinevo/files/Pictures/mi_IMG_", chosen);
-            var photo = Android.App.AndroidOs.PathOf(Android.Net.Uri.Parse(chosen));
+            var chosen = Regex.Match(phone.Run("result ok"), @"page got files: (content://com\.alnovo\.prinevo\.provider/sdcard/Android/data/com\.alnovo\.prinevo/files/Pictures/mi_IMG_\S+)");
+            Assert.True(chosen.Success);
+            var photo = Android.App.AndroidOs.PathOf(Android.Net.Uri.Parse(chosen.Groups[1].Value));
             Assert.True(File.Exists(photo));
 
             Assert.Contains("button: Log in again", phone.Run("back"));
