@@ -119,6 +119,7 @@ namespace Android.App
             Directory.CreateDirectory(DataDir);
             Features.Clear(); Features.UnionWith(features);
             Activities.Clear(); Notifications.Clear(); OpenedOutside.Clear(); Shown.Clear(); Broadcasts.Clear();
+            lock (Log) Log.Clear();
             PendingResult = null; PendingPrompt = null;
             Theme = Xamarin.Forms.OSAppTheme.Light;
             var manifest = ReadResource("Properties/AndroidManifest.xml");

@@ -44,6 +44,8 @@ namespace Xamarin.Forms
         /// <summary>The alert a page shows, waiting for an answer.</summary>
         public static AlertArguments PendingAlert { get; set; }
         static readonly object alertSubscriber = new object();
+        /// <summary>Runs at the end of each Init: a test's own build registers its services here.</summary>
+        public static event Action Initialized;
 
         public static void Init(Context activity, Bundle bundle)
         {
@@ -63,6 +65,7 @@ namespace Xamarin.Forms
                 Registrar.Registered.Register(export.Target, export.Renderer);
             PendingAlert = null;
             MessagingCenter.Subscribe<Page, AlertArguments>(alertSubscriber, Page.AlertSignalName, (page, args) => PendingAlert = args);
+            Initialized?.Invoke();
         }
 
         static void ClearStatic(Type type, string field)

@@ -106,6 +106,7 @@ namespace Portal
             var portal = new PortalServer(
                 builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "portal-data.json"),
                 builder.Configuration["audit"] ?? Path.Combine(Path.GetTempPath(), "alnovo-portal-audit.log"));
+            builder.Services.AddSingleton(portal);
             var app = builder.Build();
             // Repeated slashes in a path count as one, as on the portal's own server.
             app.Use((context, next) =>
@@ -269,6 +270,9 @@ namespace Portal
 
         Registration Validate(Reg m) =>
             m.LoginRef != null && registrations.TryGetValue(m.LoginRef, out var r) && r.Device.DeviceId == m.DeviceId && m.Pin != null && r.PinHash == Hash(m.LoginRef, m.Pin) ? r : null;
+
+        /// <summary>The devices registered to an account, as the dashboard lists them.</summary>
+        public IEnumerable<Reg> DevicesOf(string username) => registrations.Values.Where(r => r.Account.Username == username).Select(r => r.Device);
 
         Reg UpdatePushNotificationToken(Reg m)
         {

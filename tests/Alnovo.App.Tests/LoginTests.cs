@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Alnovo.App.PCL.Interfaces;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Alnovo.App.Tests
@@ -26,6 +29,63 @@ namespace Alnovo.App.Tests
                 Assert.DoesNotContain("web:", wrong);
 
                 Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", TestApp.EnterPin(phone, "135790"));
+            }
+        }
+
+        [Fact]
+        public void A_device_the_portal_knows_is_registered_again_and_the_previous_pin_logs_in()
+        {
+            var data = TestApp.NewDataDir();
+            using (var phone = TestApp.Start(data: data)) TestApp.RegisterAlice(phone, "246802");
+            // The app's data is gone, as after a reinstall; the device id stays.
+            File.Delete(Path.Combine(data, "PropertyStore.json"));
+
+            using (var phone = TestApp.Start(data: data))
+            {
+                phone.Run("tap Register this device");
+                phone.Run("type usernameEntry alice");
+                phone.Run("type passwordEntry alice-pass-1");
+                Assert.Contains("This device has been re-registered and you may now log on with your previous pin.", phone.Run("tap Log in"));
+                phone.Run("answer OK");
+
+                Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", TestApp.EnterPin(phone, "246802"));
+            }
+        }
+
+        public class PinLoginSettings : Alnovo.App.App.Prinevo.Droid.Settings
+        {
+            public override bool UsePinLogin => true;
+        }
+
+        [Fact]
+        public async Task Pin_registration_from_the_dashboard_registers_the_device()
+        {
+            Action usePinLogin = () => DependencyService.Register<ISettings, PinLoginSettings>();
+            Xamarin.Forms.Forms.Initialized += usePinLogin;
+            try
+            {
+                using var phone = TestApp.Start();
+                phone.Run("tap Register this device");
+                var codes = await PortalTests.Post("Account/RegisterNewDevice", new { Username = "alice" });
+                phone.Run("type registrationPinEntry " + PortalTests.Get(codes, "RegistrationPin"));
+                phone.Run("type confirmationCodeEntry 000000");
+                Assert.Contains("label: The registration pin or confirmation code is incorrect.", phone.Run("tap Next"));
+
+                phone.Run("type registrationPinEntry " + PortalTests.Get(codes, "RegistrationPin"));
+                phone.Run("type confirmationCodeEntry " + PortalTests.Get(codes, "ConfirmationCode"));
+                var responseCode = Regex.Match(phone.Run("tap Next"), @"label: (\d{9})\n").Groups[1].Value;
+                Assert.Contains("Please ensure you have entered the response code into Si Client Hub in your browser.", phone.Run("tap Continue"));
+                phone.Run("answer OK");
+
+                await PortalTests.Post("Account/EnterResponseCode", new { ResponseCode = responseCode });
+                Assert.Contains("entry newPinEntry", phone.Run("tap Continue"));
+                phone.Run("type newPinEntry 8642097");
+                phone.Run("type confirmPinEntry 8642097");
+                Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", phone.Run("tap Register"));
+            }
+            finally
+            {
+                Xamarin.Forms.Forms.Initialized -= usePinLogin;
             }
         }
 

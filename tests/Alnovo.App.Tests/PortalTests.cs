@@ -12,14 +12,14 @@ namespace Alnovo.App.Tests
     {
         static readonly HttpClient http = new HttpClient();
 
-        static async Task<JsonElement> Post(string path, object body)
+        internal static async Task<JsonElement> Post(string path, object body)
         {
             var reply = await http.PostAsync(TestApp.Host + path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
             reply.EnsureSuccessStatusCode();
             return JsonDocument.Parse(await reply.Content.ReadAsStringAsync()).RootElement;
         }
 
-        static string Get(JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
+        internal static string Get(JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
 
         [Fact]
         public async Task Registration_checks_password_second_factor_and_pin()

@@ -1,3 +1,6 @@
+using System.IO;
+using Android.App;
+using Plugin.FirebasePushNotification;
 using Xamarin.Forms;
 using Xunit;
 
@@ -26,6 +29,44 @@ namespace Alnovo.App.Tests
             using var phone = TestApp.Start("jaltenia");
 
             Assert.Contains("label: Welcome to Bentley Synevan", phone.Screen());
+        }
+
+        [Fact]
+        public void Camera_and_storage_permissions_are_asked_on_the_first_start_only()
+        {
+            var data = TestApp.NewDataDir();
+            using (var phone = new Device.Phone())
+            {
+                phone.Boot("prinevo", data);
+                Assert.Contains("permissions asked: android.permission.CAMERA android.permission.WRITE_EXTERNAL_STORAGE (granted)", phone.WaitForApp());
+            }
+            using (var phone = new Device.Phone())
+            {
+                phone.Boot("prinevo", data);
+                Assert.DoesNotContain("permissions asked", phone.WaitForApp());
+            }
+        }
+
+        [Fact]
+        public void The_push_token_reaches_the_portal_for_the_registered_user_at_start_and_when_refreshed()
+        {
+            var data = TestApp.NewDataDir();
+            using (var phone = TestApp.Start(data: data))
+            {
+                lock (AndroidOs.Log) Assert.Contains("I/Alnovo: Cannot refresh push notification token, current user is not set", AndroidOs.Log);
+                TestApp.RegisterAlice(phone);
+            }
+            // The push service has no token for the app, so it makes a new one at the next start.
+            File.Delete(Path.Combine(data, "push_token"));
+
+            using (var phone = TestApp.Start(data: data))
+            {
+                Assert.Contains(TestApp.Portal.DevicesOf("alice"), d => d.PushNotificationToken == CrossFirebasePushNotification.Current.Token);
+
+                phone.Looper.Run(() => FirebasePushNotificationManager.Initialize(Android.App.Application.Context, true));
+                phone.WaitIdle();
+                Assert.Contains(TestApp.Portal.DevicesOf("alice"), d => d.PushNotificationToken == CrossFirebasePushNotification.Current.Token);
+            }
         }
 
         [Fact]

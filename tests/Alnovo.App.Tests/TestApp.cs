@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Device;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,22 +14,23 @@ namespace Alnovo.App.Tests
     public static class TestApp
     {
         public static readonly string AuditLog = Path.Combine(Path.GetTempPath(), "alnovo-tests-" + Guid.NewGuid().ToString("N"), "audit.log");
-        static readonly Lazy<string> host = new Lazy<string>(() =>
+        static readonly Lazy<WebApplication> app = new Lazy<WebApplication>(() =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(AuditLog));
-            var app = Portal.PortalServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--audit", AuditLog });
+            var app = global::Portal.PortalServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--audit", AuditLog });
             app.StartAsync().GetAwaiter().GetResult();
-            return app.Urls.First() + "/";
+            return app;
         });
+        static string host => app.Value.Urls.First() + "/";
 
-        
+        public static global::Portal.PortalServer Portal => app.Value.Services.GetRequiredService<global::Portal.PortalServer>();
 
         public static string Host
         {
             get
             {
-                Environment.SetEnvironmentVariable("ALNOVO_HOST", host.Value);
-                return host.Value;
+                Environment.SetEnvironmentVariable("ALNOVO_HOST", host);
+                return host;
             }
         }
 
