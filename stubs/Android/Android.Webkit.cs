@@ -124,7 +124,7 @@ namespace Android.Webkit
 
         public void EvaluateJavascript(string script, IValueCallback resultCallback)
         {
-            AndroidOs.Shown.Add("page script: " + (script.Length > 110 ? script.Substring(0, 110) + "..." : script).Replace('\n', ' '));
+            AndroidOs.Show("page script: " + (script.Length > 110 ? script.Substring(0, 110) + "..." : script).Replace('\n', ' '));
             resultCallback?.OnReceiveValue(new Java.Lang.String("null"));
         }
 
@@ -142,7 +142,7 @@ namespace Android.Webkit
         class FileCallback : Java.Lang.Object, IValueCallback
         {
             public void OnReceiveValue(Java.Lang.Object value) =>
-                AndroidOs.Shown.Add("page got files: " + (value is Java.Lang.JavaArray uris ? string.Join(" ", uris.Items.Select(u => u.ToString())) : "(none)"));
+                AndroidOs.Show("page got files: " + (value is Java.Lang.JavaArray uris ? string.Join(" ", uris.Items.Select(u => u.ToString())) : "(none)"));
         }
     }
 }

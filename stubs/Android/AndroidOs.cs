@@ -1,7 +1,7 @@
 // Stand-in for the Android operating system that the app runs on: the main thread (looper), the
 // activity manager, the device's storage folder, its sensors, posted notifications, permission
-// state (kept in its storage), addresses opened outside the app, lines the screen shows once and
-// resources read from the app's Resources/ folder.
+// state (kept in its storage), lines the screen shows once (addresses opened outside the app,
+// permission dialogs, what a page was handed) and resources read from the app's Resources/ folder.
 // stubs/Device (the phone) starts it and reads what it shows.
 using System;
 using System.Collections.Concurrent;
@@ -103,8 +103,8 @@ namespace Android.App
         public static Activity Current => Activities.LastOrDefault();
         public static PendingResult PendingResult { get; set; }
         public static List<PostedNotification> Notifications { get; } = new List<PostedNotification>();
-        public static List<string> OpenedOutside { get; } = new List<string>();
-        /// <summary>Lines the screen shows once: permission dialogs, what a page was handed.</summary>
+        /// <summary>Lines the screen shows once: addresses opened outside the app, permission
+        /// dialogs, what a page was handed.</summary>
         public static List<string> Shown { get; } = new List<string>();
         public static List<Intent> Broadcasts { get; } = new List<Intent>();
         public static List<string> Log { get; } = new List<string>();
@@ -118,7 +118,8 @@ namespace Android.App
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(DataDir);
             Features.Clear(); Features.UnionWith(features);
-            Activities.Clear(); Notifications.Clear(); OpenedOutside.Clear(); Shown.Clear(); Broadcasts.Clear();
+            Activities.Clear(); Notifications.Clear(); Broadcasts.Clear();
+            lock (Shown) Shown.Clear();
             lock (Log) Log.Clear();
             PendingResult = null; PendingPrompt = null;
             Theme = Xamarin.Forms.OSAppTheme.Light;
@@ -130,6 +131,11 @@ namespace Android.App
             if (File.Exists(GrantsFile)) GrantedPermissions.UnionWith(File.ReadAllLines(GrantsFile));
             Plugin.FirebasePushNotification.CrossFirebasePushNotification.Reset();
             Looper = new MainLooper();
+        }
+
+        public static void Show(string line)
+        {
+            lock (Shown) Shown.Add(line);
         }
 
         /// <summary>A file of the app's own project (its manifest or Resources/), as packaged.</summary>

@@ -59,11 +59,13 @@ namespace AndroidX.Core.App
         /// the answer comes back later.</summary>
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
-            var results = permissions.Select(p => AndroidOs.DeclaredPermissions.Contains(p) ? Permission.Granted : Permission.Denied).ToArray();
             var granted = permissions.Where(AndroidOs.DeclaredPermissions.Contains).ToList();
+            var results = permissions.Select(p => granted.Contains(p) ? Permission.Granted : Permission.Denied).ToArray();
             var denied = permissions.Except(granted).ToList();
-            AndroidOs.Shown.Add("permissions asked: " + string.Join(" ", new[] { (granted, " (granted)"), (denied, " (denied)") }
-                .Where(a => a.Item1.Count > 0).Select(a => string.Join(" ", a.Item1) + a.Item2)));
+            var dialog = "permissions asked:";
+            if (granted.Count > 0) dialog += " " + string.Join(" ", granted) + " (granted)";
+            if (denied.Count > 0) dialog += " " + string.Join(" ", denied) + " (denied)";
+            AndroidOs.Show(dialog);
             AndroidOs.GrantedPermissions.UnionWith(granted);
             System.IO.File.WriteAllLines(AndroidOs.GrantsFile, AndroidOs.GrantedPermissions);
             AndroidOs.Looper.Enqueue(() => activity.PerformPermissionsResult(requestCode, permissions, results));

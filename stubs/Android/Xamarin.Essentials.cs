@@ -36,7 +36,7 @@ namespace Xamarin.Essentials
 
         public static Task OpenAsync(Uri uri)
         {
-            lock (AndroidOs.OpenedOutside) AndroidOs.OpenedOutside.Add(uri.ToString());
+            AndroidOs.Show("opened outside: " + uri);
             return Task.CompletedTask;
         }
     }

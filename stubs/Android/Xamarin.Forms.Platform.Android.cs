@@ -114,7 +114,7 @@ namespace Xamarin.Forms.Platform.Android
         public Color GetNamedColor(string name) => Color.Default;
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new System.Net.Http.HttpClient().GetStreamAsync(uri);
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
-        public void OpenUriAction(Uri uri) => AndroidOs.OpenedOutside.Add(uri.ToString());
+        public void OpenUriAction(Uri uri) => AndroidOs.Show("opened outside: " + uri);
         public void QuitApplication() => AndroidOs.Current?.Finish();
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 40));
 

@@ -26,7 +26,7 @@ namespace Device
             ["jaltenia"] = "Alnovo.App.Jaltenia.Droid",
         };
 
-        int openedShown, linesShown;
+        int linesShown;
         Android.Webkit.WebView fullScreen;
 
         public MainLooper Looper => AndroidOs.Looper;
@@ -179,10 +179,11 @@ namespace Device
                 case "video":
                     {
                         // The page's video enters or leaves full screen through the chrome client.
-                        var web = rest == "exit" ? fullScreen : WebView();
-                        if (web == null) return rest == "exit" ? "error: no video is full screen" : "error: no web view on screen";
-                        web.ShowCustomView(rest != "exit");
-                        fullScreen = rest == "exit" ? null : web;
+                        var exit = rest == "exit";
+                        var web = exit ? fullScreen : WebView();
+                        if (web == null) return exit ? "error: no video is full screen" : "error: no web view on screen";
+                        web.ShowCustomView(!exit);
+                        fullScreen = exit ? null : web;
                         return null;
                     }
                 case "fingerprint":
@@ -320,13 +321,11 @@ namespace Device
             var pending = AndroidOs.PendingResult;
             if (pending != null) s.AppendLine($"waiting for: {pending.Intent.Action} {pending.Intent.GetStringExtra(Intent.ExtraTitle)} {pending.Intent.Type}".TrimEnd());
             foreach (var n in AndroidOs.Notifications) s.AppendLine($"notification: {n.Title}: {n.Text}");
-            lock (AndroidOs.OpenedOutside)
+            lock (AndroidOs.Shown)
             {
-                foreach (var url in AndroidOs.OpenedOutside.Skip(openedShown)) s.AppendLine("opened outside: " + url);
-                openedShown = AndroidOs.OpenedOutside.Count;
+                foreach (var line in AndroidOs.Shown.Skip(linesShown)) s.AppendLine(line);
+                linesShown = AndroidOs.Shown.Count;
             }
-            foreach (var line in AndroidOs.Shown.Skip(linesShown)) s.AppendLine(line);
-            linesShown = AndroidOs.Shown.Count;
             return s.ToString().TrimEnd();
         }
 

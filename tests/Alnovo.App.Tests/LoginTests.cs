@@ -42,10 +42,7 @@ namespace Alnovo.App.Tests
 
             using (var phone = TestApp.Start(data: data))
             {
-                phone.Run("tap Register this device");
-                phone.Run("type usernameEntry alice");
-                phone.Run("type passwordEntry alice-pass-1");
-                Assert.Contains("This device has been re-registered and you may now log on with your previous pin.", phone.Run("tap Log in"));
+                Assert.Contains("This device has been re-registered and you may now log on with your previous pin.", TestApp.LogInAsAlice(phone));
                 phone.Run("answer OK");
 
                 Assert.Contains("web: " + TestApp.Host + "Account/ClientDefault", TestApp.EnterPin(phone, "246802"));

@@ -46,13 +46,19 @@ namespace Alnovo.App.Tests
             return phone;
         }
 
-        /// <summary>Registers alice (no second factor) with a PIN; the phone ends in the web host.</summary>
-        public static string RegisterAlice(Phone phone, string pin = "123456")
+        /// <summary>Starts registering with alice's username and password; the screen after them.</summary>
+        public static string LogInAsAlice(Phone phone)
         {
             phone.Run("tap Register this device");
             phone.Run("type usernameEntry alice");
             phone.Run("type passwordEntry alice-pass-1");
-            phone.Run("tap Log in");
+            return phone.Run("tap Log in");
+        }
+
+        /// <summary>Registers alice (no second factor) with a PIN; the phone ends in the web host.</summary>
+        public static string RegisterAlice(Phone phone, string pin = "123456")
+        {
+            LogInAsAlice(phone);
             phone.Run("type newPinEntry " + pin);
             phone.Run("type confirmPinEntry " + pin);
             return phone.Run("tap Register");
