@@ -10,6 +10,7 @@ using AndroidX.Core.Content;
 using Java.IO;
 using Alnovo.App.Lib.Android.Services;
 using Alnovo.App.PCL;
+using Alnovo.App.PCL.Interfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -52,7 +53,7 @@ namespace Alnovo.App.Lib.Android
 
             if (e.OldElement != null)
             {
-                ((HybridWebView)Element).Cleanup();
+                ((HybridWebView)e.OldElement).Cleanup();
             }
 
             if (e.NewElement != null)
@@ -110,7 +111,16 @@ namespace Alnovo.App.Lib.Android
 
         public override void OnPermissionRequest(PermissionRequest request)
         {
-            request.Grant(request.GetResources());
+            // Only the portal's own pages get the camera or microphone.
+            var portal = new Uri(DependencyService.Get<ISettings>().Host);
+            if (new Uri(request.Origin.ToString()).GetLeftPart(UriPartial.Authority) == portal.GetLeftPart(UriPartial.Authority))
+            {
+                request.Grant(request.GetResources());
+            }
+            else
+            {
+                request.Deny();
+            }
         }
 
         public override void OnProgressChanged(global::Android.Webkit.WebView view, int newProgress)

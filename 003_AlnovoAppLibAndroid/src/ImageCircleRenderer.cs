@@ -29,19 +29,26 @@ namespace Alnovo.App.Lib.Android
         {
             base.OnElementChanged(e);
 
+            // The native button stays across element changes, so its touches are handled once,
+            // for whichever element is current.
+            if (e.OldElement != null)
+            {
+                return;
+            }
+
             Control.Touch += (object sender, View.TouchEventArgs args) =>
             {
                 if (args.Event.Action == MotionEventActions.Down)
                 {
-                    ((CircleView)e.NewElement).OnPressed();
+                    (Element as CircleView)?.OnPressed();
                 }
                 else if (args.Event.Action == MotionEventActions.Up)
                 {
-                    ((CircleView)e.NewElement).OnReleased();
+                    (Element as CircleView)?.OnReleased();
                 }
                 else if (args.Event.Action == MotionEventActions.Cancel)
                 {
-                    ((CircleView)e.NewElement).OnCancelled();
+                    (Element as CircleView)?.OnCancelled();
                 }
             };
         }

@@ -102,6 +102,7 @@ namespace Alnovo.App.PCL
         {
             try
             {
+                MessagingCenter.Unsubscribe<DefaultWebViewInitialiser, string>(this, "ExternalNavigate");
                 MessagingCenter.Unsubscribe<FakeDownloadProcessor, bool>(this, "IsBusy");
             }
             catch { }

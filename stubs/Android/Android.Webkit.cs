@@ -35,10 +35,13 @@ namespace Android.Webkit
     public class PermissionRequest : Java.Lang.Object
     {
         readonly string[] resources;
-        public PermissionRequest(string[] resources) { this.resources = resources; }
+        public PermissionRequest(Net.Uri origin, string[] resources) { Origin = origin; this.resources = resources; }
+        public Net.Uri Origin { get; }
         public string[] Granted { get; private set; }
+        public bool Denied { get; private set; }
         public string[] GetResources() => resources;
         public void Grant(string[] granted) => Granted = granted;
+        public void Deny() => Denied = true;
     }
 
     public class WebChromeClient : Java.Lang.Object

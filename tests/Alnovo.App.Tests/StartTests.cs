@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Android.App;
 using Plugin.FirebasePushNotification;
 using Xamarin.Forms;
@@ -21,6 +24,25 @@ namespace Alnovo.App.Tests
             Assert.Contains("[MainActivity theme=MainThemeLight statusbar=#FFA00026]", screen);
             var register = phone.Find<Button>("Register this device", b => b.Text);
             Assert.Equal(Color.FromHex("#D50032"), register.BackgroundColor);
+        }
+
+        [Fact]
+        public void The_app_starts_on_its_welcome_while_the_portal_cannot_be_reached()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            Environment.SetEnvironmentVariable("ALNOVO_HOST", $"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}/");
+            closed.Stop();
+            try
+            {
+                using var phone = new Device.Phone();
+                phone.Boot("prinevo", TestApp.NewDataDir());
+                Assert.Contains("label: Welcome to Si Client Hub", phone.WaitForApp());
+            }
+            finally
+            {
+                _ = TestApp.Host;
+            }
         }
 
         [Fact]

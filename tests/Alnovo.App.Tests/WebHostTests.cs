@@ -1,6 +1,11 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Alnovo.App.PCL.Controls;
+using Alnovo.App.PCL.Interfaces;
 using Xamarin.Forms;
 using Xunit;
 
@@ -41,6 +46,11 @@ namespace Alnovo.App.Tests
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Portal.PortalServer).Assembly.Location), "documents", "statement.pdf")),
                 File.ReadAllBytes(Path.Combine(Android.App.AndroidOs.DataDir, "Documents", "saved.pdf")));
+
+            // Text that is not base64 keeps its accented characters.
+            phone.Looper.Run(() => DependencyService.Get<ISaveDownloadSomewhere>().SaveMe("note.txt", "text/plain", false, "caf%C3%A9"));
+            phone.Run("result ok content://com.android.externalstorage.documents/Documents/note.txt");
+            Assert.Equal("café", File.ReadAllText(Path.Combine(Android.App.AndroidOs.DataDir, "Documents", "note.txt")));
         }
 
         [Fact]
@@ -53,6 +63,22 @@ namespace Alnovo.App.Tests
 
             var external = phone.Run($"navigate {TestApp.Host}Home/ExternalAccess?id=3");
             Assert.Matches(@"opened outside: http://127\.0\.0\.1:\d+/Home/ExternalAccess\?id=3&token=[0-9a-f]{32}\n", external + "\n");
+
+            // The screen still answers while the token is on its way.
+            var slow = new TcpListener(IPAddress.Loopback, 0);
+            slow.Start();
+            var port = ((IPEndPoint)slow.LocalEndpoint).Port;
+            phone.Looper.Enqueue(() => phone.WebView().FollowLink($"http://127.0.0.1:{port}/Home/ExternalAccess?id=4"));
+            using (var client = slow.AcceptTcpClient())
+            {
+                var stream = client.GetStream();
+                stream.Read(new byte[4096], 0, 4096);
+                Assert.True(Task.Run(() => phone.Screen()).Wait(5000));
+                stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 15\r\nConnection: close\r\n\r\n{\"token\":\"abc\"}"));
+                phone.WaitIdle();
+            }
+            slow.Stop();
+            Assert.Contains($"opened outside: http://127.0.0.1:{port}/Home/ExternalAccess?id=4&token=abc", phone.Screen());
         }
 
         [Fact]
@@ -98,6 +124,21 @@ namespace Alnovo.App.Tests
 
             Assert.Contains("button: Log in again", phone.Run("back"));
             Assert.False(File.Exists(photo));
+        }
+
+        [Fact]
+        public void Only_the_portal_s_pages_get_the_camera()
+        {
+            using var phone = LoggedIn();
+            var chrome = phone.WebView().ChromeClient;
+            var resources = new[] { "android.webkit.resource.VIDEO_CAPTURE" };
+            var portal = new Android.Webkit.PermissionRequest(Android.Net.Uri.Parse(TestApp.Host), resources);
+            var elsewhere = new Android.Webkit.PermissionRequest(Android.Net.Uri.Parse("https://elsewhere.example/"), resources);
+            phone.Looper.Run(() => { chrome.OnPermissionRequest(portal); chrome.OnPermissionRequest(elsewhere); });
+
+            Assert.Equal(resources, portal.Granted);
+            Assert.Null(elsewhere.Granted);
+            Assert.True(elsewhere.Denied);
         }
 
         [Fact]

@@ -169,7 +169,7 @@ namespace Alnovo.App.PCL.Core
                     // if nav to externalaccess item, open generateaccesstoken in browser
                     if (l.Contains("/home/externalaccess"))
                     {
-                        // Cancelled before the blocking request, so the WebView never loads this
+                        // Cancelled before the request is awaited, so the WebView never loads this
                         // page itself.
                         e.Cancel = true;
                         string responseFromServer = string.Empty;
@@ -185,7 +185,7 @@ namespace Alnovo.App.PCL.Core
                                 request.Method = "POST";
                                 request.ContentLength = 0;
 
-                                using (StreamReader sr = new StreamReader(request.GetResponse().GetResponseStream()))
+                                using (StreamReader sr = new StreamReader((await request.GetResponseAsync()).GetResponseStream()))
                                 {
                                     responseFromServer = sr.ReadToEnd();
                                 }
@@ -327,7 +327,7 @@ namespace Alnovo.App.PCL.Core
         {
             // Every value is HTML-encoded so that quotes cannot break out of the attributes;
             // currentUser must not be null.
-            string html = "<form style='width: 0; height: 0; display: none;' name='loginForm' id='loginForm' action='" + WebUtility.HtmlEncode(HostUri.AbsoluteUri + "/Device/DeviceLogin?returnUrl=" + returnUrl) + "' method='POST'>" +
+            string html = "<form style='width: 0; height: 0; display: none;' name='loginForm' id='loginForm' action='" + WebUtility.HtmlEncode(HostUri.AbsoluteUri.TrimEnd('/') + "/Device/DeviceLogin?returnUrl=" + WebUtility.UrlEncode(returnUrl)) + "' method='POST'>" +
 
             "<input name='Pin' value='" + WebUtility.HtmlEncode(pin) + "' />" +
             "<input name='LoginRef' value='" + WebUtility.HtmlEncode(currentUser.LoginRef) + "' />" +

@@ -15,7 +15,7 @@ namespace Alnovo.App.PCL.Helpers
             var iv = Enumerable.Take(Encoding.UTF8.GetBytes(secret).ToArray(),
                 16).ToArray();
 
-            var enc_key = key + "abcdefghijk1234567812345678";
+            var enc_key = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
             var Key = Enumerable.Take(Encoding.UTF8.GetBytes(enc_key).ToArray(),
                 32).ToArray();
 
@@ -43,7 +43,7 @@ namespace Alnovo.App.PCL.Helpers
             var iv = Enumerable.Take(Encoding.UTF8.GetBytes(secret).ToArray(),
                 16).ToArray();
 
-            var enc_key = key + "abcdefghijk1234567812345678";
+            var enc_key = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
             var Key = Enumerable.Take(Encoding.UTF8.GetBytes(enc_key).ToArray(),
                 32).ToArray();
 

@@ -8,8 +8,7 @@ namespace Alnovo.App.PCL.Models
 {
     public class DeviceRegistrationModel : INotifyPropertyChanged
     {
-        // Not on Json
-        [JsonIgnore] private Color background = Color.White;
+        private Color background = Color.White;
 
         public DeviceRegistrationModel()
         {
@@ -59,6 +58,8 @@ namespace Alnovo.App.PCL.Models
 
         public int PinLength { get; set; }
 
+        // Not on Json
+        [JsonIgnore]
         public Color Background
         {
             get { return background; }

@@ -107,7 +107,15 @@ namespace Alnovo.App.PCL.ViewModels
 
             SetBiometricOptions(false);
 
-            internalDomains = AsyncHelper.RunSync(async () => await GetInternalDomains());
+            try
+            {
+                internalDomains = AsyncHelper.RunSync(async () => await GetInternalDomains());
+            }
+            catch (Exception ex)
+            {
+                // Without the portal no page counts as internal; the start screens still show.
+                Logger.LogException(ex);
+            }
 
             if (Users.Count == 0)
             {

@@ -199,11 +199,10 @@ namespace Alnovo.App.Prinevo.Droid
                         byte[] rawData = null;
                         if (!testBase64)
                         {
-                            // Data that is not base64 is URL-decoded and then taken one byte per
-                            // ASCII character. For example, "a%20b" becomes the three bytes of "a
-                            // b".
+                            // Data that is not base64 is URL-decoded and then saved as UTF-8. For
+                            // example, "caf%C3%A9" becomes the five bytes of "café".
                             fileData = WebUtility.UrlDecode(fileData);
-                            rawData = System.Text.Encoding.ASCII.GetBytes(fileData);
+                            rawData = System.Text.Encoding.UTF8.GetBytes(fileData);
                         }
                         else
                         {
