@@ -108,12 +108,6 @@ namespace Portal
                 builder.Configuration["audit"] ?? Path.Combine(Path.GetTempPath(), "alnovo-portal-audit.log"));
             builder.Services.AddSingleton(portal);
             var app = builder.Build();
-            // Repeated slashes in a path count as one, as on the portal's own server.
-            app.Use((context, next) =>
-            {
-                context.Request.Path = new PathString(System.Text.RegularExpressions.Regex.Replace(context.Request.Path.Value ?? "/", "/{2,}", "/"));
-                return next();
-            });
             app.UseRouting();
             portal.Map(app);
             return app;
