@@ -45,13 +45,13 @@ namespace Alnovo.App.Lib.Android
             try
             {
                 droidHardwareSecurity = new DroidHardwareSecurity();
-                droidHardwareSecurity.AddMagicProperties(_javaReference, _jniHandleOwnership);
+                droidHardwareSecurity.AddJavaReference(_javaReference, _jniHandleOwnership);
                 droidHardwareSecurity.InitForAndroid(_androidContext);
             }
             catch { droidHardwareSecurity = new DroidHardwareSecurity(); }
         }
 
-        public static void StoreMagicProperties(IntPtr javaReference, JniHandleOwnership ownership)
+        public static void StoreJavaReference(IntPtr javaReference, JniHandleOwnership ownership)
         {
             _javaReference = javaReference;
             _jniHandleOwnership = ownership;

@@ -26,7 +26,7 @@ namespace Alnovo.App.Lib.Android.HardwareSecurity
 
         public bool HasFacialRecognition => _context?.PackageManager.HasSystemFeature(PackageManager.FeatureFace) == true;
 
-        public void AddMagicProperties(IntPtr javaReference, JniHandleOwnership ownership)
+        public void AddJavaReference(IntPtr javaReference, JniHandleOwnership ownership)
         {
             _javaReference = javaReference;
             _jniHandleOwnership = ownership;
@@ -54,7 +54,7 @@ namespace Alnovo.App.Lib.Android.HardwareSecurity
         {
             if (!(_context is FragmentActivity activity))
             {
-                ViewModel?.UserIsNotVerfied("No activity to show the prompt");
+                ViewModel?.UserIsNotVerified("No activity to show the prompt");
                 return;
             }
 
@@ -81,7 +81,7 @@ namespace Alnovo.App.Lib.Android.HardwareSecurity
 
             public override void OnAuthenticationError(int errorCode, Java.Lang.ICharSequence errString)
             {
-                _owner.ViewModel?.UserIsNotVerfied(errString?.ToString());
+                _owner.ViewModel?.UserIsNotVerified(errString?.ToString());
             }
         }
     }

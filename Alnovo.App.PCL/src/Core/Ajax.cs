@@ -19,7 +19,7 @@ namespace Alnovo.App.PCL.Core
 
         /// <summary>
         /// A refused connection or a non-success status throws; the reply is read with
-        /// <see cref="Serialiser.Deseralise{T}"/>.
+        /// <see cref="Serialiser.Deserialise{T}"/>.
         /// </summary>
         public static async Task<T> Post<T>(string path, string json)
         {
@@ -29,7 +29,7 @@ namespace Alnovo.App.PCL.Core
             using (var response = await client.PostAsync(new Uri(host, path), content))
             {
                 response.EnsureSuccessStatusCode();
-                return Serialiser.Deseralise<T>(await response.Content.ReadAsStringAsync());
+                return Serialiser.Deserialise<T>(await response.Content.ReadAsStringAsync());
             }
         }
     }

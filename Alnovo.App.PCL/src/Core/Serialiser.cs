@@ -9,7 +9,7 @@ namespace Alnovo.App.PCL.Core
         /// <summary>
         /// Returns default(T) when it fails.
         /// </summary>
-        public static T Deseralise<T>(string inp)
+        public static T Deserialise<T>(string inp)
         {
             // Null or empty input returns default(T) without calling the parser.
             if (string.IsNullOrEmpty(inp)) return default(T);

@@ -1380,7 +1380,7 @@ namespace Alnovo.App.PCL.ViewModels
             }
         }
 
-        public void UserIsNotVerfied(string status)
+        public void UserIsNotVerified(string status)
         {            
             IsBiometricsActive = false;
             BiometricsStopped?.Invoke(this, EventArgs.Empty);
@@ -2153,7 +2153,7 @@ namespace Alnovo.App.PCL.ViewModels
             if (Application.Current.Properties.ContainsKey("Users"))
             {
                 json = Application.Current.Properties["Users"].ToString();
-                Serialiser.Deseralise<List<DeviceRegistrationModel>>(json).ForEach(u => this.Users.Add(u));
+                Serialiser.Deserialise<List<DeviceRegistrationModel>>(json).ForEach(u => this.Users.Add(u));
                 Logger.LogInformation($"Loaded {Users.Count} users");
             }
         }

@@ -347,10 +347,10 @@ namespace Alnovo.App.Prinevo.Droid
         /// Xamarin requires this (IntPtr, JniHandleOwnership) constructor on an Application
         /// subclass. It runs before OnCreate.
         /// </summary>
-        public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer)
+        public MainApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
             Alnovo.App.Lib.Android.DeviceInfo.InitialiseFromContext(Android.App.Application.Context);
-            Alnovo.App.Lib.Android.DeviceInfo.StoreMagicProperties(handle, transer);
+            Alnovo.App.Lib.Android.DeviceInfo.StoreJavaReference(handle, transfer);
         }
 
         public override void OnCreate()
