@@ -30,8 +30,6 @@ namespace Alnovo.App.Lib.Android
         /// </summary>
         private void DeletePreviouslyCreatedCameraFiles()
         {
-            string appSpecificString = HybridWebViewRenderer.IMAGE_FILE_PREFIX;
-
             // The camera writes into the app's own pictures folder (see HybridWebChromeClient).
             var rootFile = global::Android.App.Application.Context.GetExternalFilesDir(
                 global::Android.OS.Environment.DirectoryPictures);
@@ -44,7 +42,7 @@ namespace Alnovo.App.Lib.Android
 
                 for (var i = 0; i < files.Length; i++)
                 {
-                    if (files[i].Name.StartsWith(appSpecificString))
+                    if (files[i].Name.StartsWith(HybridWebViewRenderer.IMAGE_FILE_PREFIX))
                     {
                         fileListing.Add(files[i]);
                     }

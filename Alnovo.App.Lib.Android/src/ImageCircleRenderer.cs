@@ -88,7 +88,7 @@ namespace Alnovo.App.Lib.Android
                 using (var fillPaint = new Paint { AntiAlias = true })
                 {
                     fillPaint.SetStyle(Paint.Style.Fill);
-                    fillPaint.Color = ((Element) as CircleView).FillColor.ToAndroid();
+                    fillPaint.Color = ((CircleView)Element).FillColor.ToAndroid();
                     canvas.DrawPath(path, fillPaint);
                 }
 
@@ -98,7 +98,7 @@ namespace Alnovo.App.Lib.Android
                         { AntiAlias = true, StrokeWidth = strokeWidth })
                     {
                         strokePaint.SetStyle(Paint.Style.Stroke);
-                        strokePaint.Color = ((Element) as CircleView).BorderColor.ToAndroid();
+                        strokePaint.Color = ((CircleView)Element).BorderColor.ToAndroid();
                         canvas.DrawPath(path, strokePaint);
                     }
                 }

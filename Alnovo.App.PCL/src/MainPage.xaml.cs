@@ -98,9 +98,9 @@ namespace Alnovo.App.PCL
             // The repeat callback always returns true, so both fades loop every 900 ms (opacity 1
             // down to 0.5) until StopBiometricsAnimation aborts them by these same names.
             myFaceButton.Animate("faceFade", _faceButtonAnimation,
-                length: 900, repeat: (() => { return(true); }));
+                length: 900, repeat: () => true);
             myFingerButton.Animate("fingerFade", _fingerprintButtonAnimation,
-                length:900, repeat: (() => { return (true); }));
+                length: 900, repeat: () => true);
             // The PIN keypad stays disabled for as long as biometrics run, and is re-enabled only
             // in StopBiometricsAnimation.
             _controlsToDisableDuringBiometrics.ForEach(a => a.IsEnabled = false);
