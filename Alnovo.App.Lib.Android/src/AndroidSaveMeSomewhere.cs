@@ -9,18 +9,18 @@ namespace Alnovo.App.Lib.Android
 {
     public class AndroidSaveMeSomewhere : ISaveDownloadSomewhere
     {
-        static string __TheFileDataString;
+        static string _theFileDataString;
         public string TheFileDataString
         {
-            get => __TheFileDataString;
-            set => __TheFileDataString = value;
+            get => _theFileDataString;
+            set => _theFileDataString = value;
         }
 
-        static bool __TheFileDataIsBase64;
+        static bool _theFileDataIsBase64;
         public bool TheFileDataIsBase64
         {
-            get => __TheFileDataIsBase64;
-            set => __TheFileDataIsBase64 = value;
+            get => _theFileDataIsBase64;
+            set => _theFileDataIsBase64 = value;
         }
 
         public event EventHandler SaveFailed;

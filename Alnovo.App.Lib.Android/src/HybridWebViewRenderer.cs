@@ -136,7 +136,7 @@ namespace Alnovo.App.Lib.Android
 
             if (fileChooserParams.Mode == ChromeFileChooserMode.OpenMultiple)
             {
-                File directoryDirectory = webView.Context.GetExternalFilesDir(
+                File picturesDirectory = webView.Context.GetExternalFilesDir(
                     global::Android.OS.Environment.DirectoryPictures);
 
                 string fileNameOfCameraFile = HybridWebViewRenderer.IMAGE_FILE_PREFIX
@@ -145,7 +145,7 @@ namespace Alnovo.App.Lib.Android
                 global::Android.Net.Uri uriForFile =
                     FileProvider.GetUriForFile(webView.Context,
                     webView.Context.PackageName + ".provider",
-                    new File(directoryDirectory, fileNameOfCameraFile));
+                    new File(picturesDirectory, fileNameOfCameraFile));
 
                 Intent cameraIntent = new Intent("android.media.action.IMAGE_CAPTURE");
                 cameraIntent.PutExtra(MediaStore.ExtraOutput, uriForFile);
@@ -157,11 +157,11 @@ namespace Alnovo.App.Lib.Android
 
                 Intent pickerIntent = Intent.CreateChooser(galleryIntent, "Image Chooser");
 
-                List<IParcelable> arrIntents = new List<IParcelable>();
-                arrIntents.Add(cameraIntent);
+                List<IParcelable> initialIntents = new List<IParcelable>();
+                initialIntents.Add(cameraIntent);
 
                 pickerIntent.PutExtra("android.intent.extra.INITIAL_INTENTS",
-                    arrIntents.ToArray());
+                    initialIntents.ToArray());
 
                 Xamarin.Essentials.Platform.CurrentActivity.StartActivityForResult(
                     pickerIntent, HybridWebViewRenderer.FILE_BROWSE_REQUEST_CODE);

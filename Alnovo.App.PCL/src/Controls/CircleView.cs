@@ -6,7 +6,7 @@ namespace Alnovo.App.PCL.Controls
     public class CircleView : Button
     {
 
-        public static readonly BindableProperty FillColorProperty = BindableProperty.Create("BorderColor", typeof(Color), typeof(CircleView), Color.White, BindingMode.OneWay);
+        public static readonly BindableProperty FillColorProperty = BindableProperty.Create(nameof(FillColor), typeof(Color), typeof(CircleView), Color.White, BindingMode.OneWay);
 
         public Color FillColor
         {

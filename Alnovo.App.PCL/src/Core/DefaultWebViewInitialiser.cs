@@ -145,16 +145,16 @@ namespace Alnovo.App.PCL.Core
                 // Throws on a relative or malformed URL.
                 Uri url = new Uri(e.Url);
 
-                var internaly = IsInternalNavigation(e.Url, HostUri);
+                var isInternal = IsInternalNavigation(e.Url, HostUri);
 
-                if (internaly)
+                if (isInternal)
                 {
                     WebView_UpdateLastInternalUrl(url.ToString());
                 }
          
                 // Only off-host links asking for a new window leave the app; in-host links with
                 // the flag stay in the WebView.
-                if (!internaly && IsNewWindowRequested(e.Url))
+                if (!isInternal && IsNewWindowRequested(e.Url))
                 {
                     Logger.LogInformation($"Navigating externally to {e.Url} ({e.NavigationEvent})");
                     Launcher.OpenAsync(e.Url);
@@ -162,12 +162,12 @@ namespace Alnovo.App.PCL.Core
                     return;
                 }
 
-                if (internaly)
+                if (isInternal)
                 {
                     var path = url.PathAndQuery;
-                    var l = path.ToLower();
+                    var lowerPath = path.ToLower();
                     // if nav to externalaccess item, open generateaccesstoken in browser
-                    if (l.Contains("/home/externalaccess"))
+                    if (lowerPath.Contains("/home/externalaccess"))
                     {
                         // Cancelled before the request is awaited, so the WebView never loads this
                         // page itself.
@@ -177,7 +177,7 @@ namespace Alnovo.App.PCL.Core
                         {
                             // A URL that already carries a token is opened as it is; otherwise one
                             // is fetched first.
-                            if (!l.Contains("token="))
+                            if (!lowerPath.Contains("token="))
                             {
                                 // Replace is case-sensitive, so only the exact text
                                 // "ExternalAccess" becomes "GenerateAccessToken".
@@ -202,12 +202,12 @@ namespace Alnovo.App.PCL.Core
                                 }
                             }
 
-                            var urlExt = new Uri(url.AbsoluteUri.Replace(url.PathAndQuery, path));
+                            var externalUrl = new Uri(url.AbsoluteUri.Replace(url.PathAndQuery, path));
                             
                             // Only scheme, host and path are logged, so the token in the query
                             // stays out of the log.
-                            Logger.LogInformation($"Navigating externally to {urlExt.GetLeftPart(UriPartial.Path)} ({e.NavigationEvent})");
-                            Launcher.OpenAsync(urlExt);
+                            Logger.LogInformation($"Navigating externally to {externalUrl.GetLeftPart(UriPartial.Path)} ({e.NavigationEvent})");
+                            Launcher.OpenAsync(externalUrl);
                         }
                         catch (Exception ex)
                         {
@@ -220,10 +220,10 @@ namespace Alnovo.App.PCL.Core
 
                     // Runs after the external-access branch too. A logged-off, timeout or root
                     // page ends the web session and pops this page.
-                    var p = url.AbsolutePath.ToLower();
-                    if (p.EndsWith("device/loggedoff", StringComparison.InvariantCultureIgnoreCase) ||
-                        p.EndsWith("device/timeout", StringComparison.InvariantCultureIgnoreCase) ||
-                        p.Length == 0 || p == "/")
+                    var absolutePath = url.AbsolutePath.ToLower();
+                    if (absolutePath.EndsWith("device/loggedoff", StringComparison.InvariantCultureIgnoreCase) ||
+                        absolutePath.EndsWith("device/timeout", StringComparison.InvariantCultureIgnoreCase) ||
+                        absolutePath.Length == 0 || absolutePath == "/")
                     {
                         await App.Navigation.PopAsync(true);
                     }
@@ -308,7 +308,7 @@ namespace Alnovo.App.PCL.Core
         bool IsNewWindowRequested(string url)
         {
             // A case-insensitive substring test, so the flag counts anywhere in the URL.
-            return url.ToLower().Contains("new-window=true");
+            return url.ToLower().Contains(NEW_WINDOW + "=true");
         }
 
         string GetDashboardUrl()

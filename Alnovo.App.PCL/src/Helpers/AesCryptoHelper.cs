@@ -11,25 +11,21 @@ namespace Alnovo.App.PCL.Helpers
     {
         public static string Encrypt(string theSecret, string key, string vector)
         {
-            var secret = vector + "1234567812345678";
-            var iv = Enumerable.Take(Encoding.UTF8.GetBytes(secret).ToArray(),
-                16).ToArray();
+            var paddedVector = vector + "1234567812345678";
+            var iv = Encoding.UTF8.GetBytes(paddedVector).Take(16).ToArray();
 
-            var enc_key = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
-            var Key = Enumerable.Take(Encoding.UTF8.GetBytes(enc_key).ToArray(),
-                32).ToArray();
+            var paddedKey = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
+            var keyBytes = Encoding.UTF8.GetBytes(paddedKey).Take(32).ToArray();
 
-            var arrEncrypted = AesEncryptStringToBytes(theSecret, Key, iv);
-            return Convert.ToBase64String(arrEncrypted);
+            var encrypted = AesEncryptStringToBytes(theSecret, keyBytes, iv);
+            return Convert.ToBase64String(encrypted);
         }
 
         public static byte[] Encrypt(string thingToEncrypt, byte[] key, byte[] iv)
         {
             try
             {
-                var encrypted = AesEncryptStringToBytes(thingToEncrypt, key, iv);
-
-                return encrypted;
+                return AesEncryptStringToBytes(thingToEncrypt, key, iv);
             }
             catch
             {
@@ -39,25 +35,21 @@ namespace Alnovo.App.PCL.Helpers
 
         public static string Decrypt(string theSecret, string key, string vector)
         {
-            var secret = vector + "1234567812345678";
-            var iv = Enumerable.Take(Encoding.UTF8.GetBytes(secret).ToArray(),
-                16).ToArray();
+            var paddedVector = vector + "1234567812345678";
+            var iv = Encoding.UTF8.GetBytes(paddedVector).Take(16).ToArray();
 
-            var enc_key = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
-            var Key = Enumerable.Take(Encoding.UTF8.GetBytes(enc_key).ToArray(),
-                32).ToArray();
+            var paddedKey = (key + "abcdefghijk1234567812345678").PadRight(32, '0');
+            var keyBytes = Encoding.UTF8.GetBytes(paddedKey).Take(32).ToArray();
 
-            var arrEncrypted = Convert.FromBase64String(theSecret);
-            return AesDecryptStringFromBytes(arrEncrypted, Key, iv);
+            var encrypted = Convert.FromBase64String(theSecret);
+            return AesDecryptStringFromBytes(encrypted, keyBytes, iv);
         }
 
         public static string Decrypt(string thingToDecrypt, byte[] key, byte[] iv)
         {
             try
             {
-                var decrypted = AesDecryptStringFromBytes(Convert.FromBase64String(thingToDecrypt), key, iv);
-
-                return decrypted;
+                return AesDecryptStringFromBytes(Convert.FromBase64String(thingToDecrypt), key, iv);
             }
             catch
             {

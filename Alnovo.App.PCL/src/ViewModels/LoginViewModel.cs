@@ -280,7 +280,7 @@ namespace Alnovo.App.PCL.ViewModels
         private string ScrambleBioPin(string pin, DeviceRegistrationModel currentUser)
         {
             var password = currentUser.DeviceId;
-            var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}{".."}{currentUser.DeviceId}..{currentUser.ClientName}";
+            var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}..{currentUser.DeviceId}..{currentUser.ClientName}";
             var real = pin.Substring(3);
             var echo = pin.Substring(0, 3);
             var encrypted = AesCryptoHelper.Encrypt(real, salt, password);
@@ -290,7 +290,7 @@ namespace Alnovo.App.PCL.ViewModels
         private string UnscrambleBioPin(string pin, DeviceRegistrationModel currentUser)
         {
             var password = currentUser.DeviceId;
-            var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}{".."}{currentUser.DeviceId}..{currentUser.ClientName}";
+            var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}..{currentUser.DeviceId}..{currentUser.ClientName}";
             var encrypted = pin.Substring(3);
             var echo = pin.Substring(0, 3);
             var real = AesCryptoHelper.Decrypt(encrypted, salt, password);
@@ -1067,9 +1067,9 @@ namespace Alnovo.App.PCL.ViewModels
                 DeviceId = CurrentUser.DeviceId
             };           
 
-            var fakePinStem = "";
-            if (UseFaceId) fakePinStem = "ufr";
-            else if (UseTouchId) fakePinStem = "ufs";
+            var biometricPinPrefix = "";
+            if (UseFaceId) biometricPinPrefix = "ufr";
+            else if (UseTouchId) biometricPinPrefix = "ufs";
             
             try
             {                
@@ -1083,9 +1083,9 @@ namespace Alnovo.App.PCL.ViewModels
                 }
 
 
-                if (!string.IsNullOrEmpty(fakePinStem))
+                if (!string.IsNullOrEmpty(biometricPinPrefix))
                 {
-                    var localStoredPin = fakePinStem + PinNumber;
+                    var localStoredPin = biometricPinPrefix + PinNumber;
                     var localStoredPinScrambled = ScrambleBioPin(localStoredPin, CurrentUser);
                     CurrentUser.Pin = localStoredPinScrambled;
                 }
@@ -1573,12 +1573,11 @@ namespace Alnovo.App.PCL.ViewModels
                 return;
             }
             
-            var localStoredPin = NewPin;
             var storedPinNumber = "";
             if (UseFaceId || UseTouchId)
             {                
                 storedPinNumber = UseFaceId ? "ufr" : "ufs";
-                storedPinNumber += localStoredPin.ToString();
+                storedPinNumber += NewPin;
             }
 
             var model = new DeviceRegistrationModel

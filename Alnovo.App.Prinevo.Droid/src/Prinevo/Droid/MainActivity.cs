@@ -146,7 +146,7 @@ namespace Alnovo.App.Prinevo.Droid
             {
                 permissionsRequired.Add(Manifest.Permission.WriteExternalStorage);
             }
-            if (permissionsRequired.Count() > 0)
+            if (permissionsRequired.Count > 0)
             {
                 // The answer comes back through OnRequestPermissionsResult with request code 808.
                 AndroidX.Core.App.ActivityCompat.RequestPermissions(Xamarin.Essentials.Platform.CurrentActivity, permissionsRequired.ToArray(), 808);
@@ -194,10 +194,8 @@ namespace Alnovo.App.Prinevo.Droid
                     if (saveDownloadService != null && data.Data != null)
                     {
                         string fileData = saveDownloadService.TheFileDataString;
-                        int dataSize = fileData.Length;
-                        var testBase64 = saveDownloadService.TheFileDataIsBase64;
                         byte[] rawData = null;
-                        if (!testBase64)
+                        if (!saveDownloadService.TheFileDataIsBase64)
                         {
                             // Data that is not base64 is URL-decoded and then saved as UTF-8. For
                             // example, "caf%C3%A9" becomes the five bytes of "café".
@@ -386,19 +384,19 @@ namespace Alnovo.App.Prinevo.Droid
                     Intent supplementIntent = new Android.Content.Intent(Intent.ActionView, sentUri, this, typeof(MainActivity));
                     supplementIntent.AddFlags(ActivityFlags.ClearTop);
                     // Also pass additional items through Extras.
-                    string ts = "title";
+                    string contentTitle = "title";
                     // When a key is absent, the title and text fall back to the literal words
                     // "title" and "body".
-                    string td = "body";
+                    string contentText = "body";
                     foreach (string thisItem in e.Data.Keys)
                     {
                         if (thisItem == "title")
                         {
-                            ts = e.Data[thisItem].ToString();
+                            contentTitle = e.Data[thisItem].ToString();
                         }
                         if (thisItem == "body")
                         {
-                            td = e.Data[thisItem].ToString();
+                            contentText = e.Data[thisItem].ToString();
                         }
                         // Every data key, including title and body, is copied as a string extra.
                         supplementIntent.PutExtra(thisItem, e.Data[thisItem].ToString());
@@ -412,8 +410,8 @@ namespace Alnovo.App.Prinevo.Droid
                                                                    PendingIntentFlags.OneShot);
                     var notificationBuilder = new NotificationCompat.Builder(this, MainActivity.CHANNEL_ID)
                     .SetSmallIcon(Resource.Drawable.tabicon_PolicyDocuments)
-                    .SetContentTitle(ts)
-                    .SetContentText(td)
+                    .SetContentTitle(contentTitle)
+                    .SetContentText(contentText)
                     .SetAutoCancel(true)
                     .SetContentIntent(resultPendingIntent);
                     NotificationManagerCompat notificationManager = NotificationManagerCompat.From(this);

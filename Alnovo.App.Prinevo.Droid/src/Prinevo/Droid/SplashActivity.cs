@@ -32,9 +32,9 @@ namespace Alnovo.App.Prinevo.Droid
         {
             // Both times are read back to back, so the elapsed span is near zero and the sleep
             // lasts close to the full second.
-            DateTime StartTime = DateTime.Now;
-            DateTime EndTime = DateTime.Now;
-            TimeSpan timeSpan = EndTime - StartTime;
+            DateTime startTime = DateTime.Now;
+            DateTime endTime = DateTime.Now;
+            TimeSpan timeSpan = endTime - startTime;
             if (timeSpan.TotalMilliseconds < 1000)
             {
                 Thread.Sleep(1000 - (int)timeSpan.TotalMilliseconds);
