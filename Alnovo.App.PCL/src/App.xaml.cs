@@ -55,13 +55,13 @@ namespace Alnovo.App.PCL
 
                     var existing = Resources[resource] as Style;
                     var overrides = settings.Resources[resource] as Style;
-                    foreach (Setter overridenSetter in overrides.Setters)
+                    foreach (Setter overriddenSetter in overrides.Setters)
                     {
-                        var existingSetter = existing.Setters.FirstOrDefault(s => s.Property == overridenSetter.Property);
+                        var existingSetter = existing.Setters.FirstOrDefault(s => s.Property == overriddenSetter.Property);
                         if (existingSetter == null)
-                            existing.Setters.Add(overridenSetter);
+                            existing.Setters.Add(overriddenSetter);
                         else
-                            existingSetter.Value = overridenSetter.Value;
+                            existingSetter.Value = overriddenSetter.Value;
                     }
                 }
             }

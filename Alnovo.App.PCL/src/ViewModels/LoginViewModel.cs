@@ -281,10 +281,10 @@ namespace Alnovo.App.PCL.ViewModels
         {
             var password = currentUser.DeviceId;
             var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}..{currentUser.DeviceId}..{currentUser.ClientName}";
-            var real = pin.Substring(3);
-            var echo = pin.Substring(0, 3);
-            var encrypted = AesCryptoHelper.Encrypt(real, salt, password);
-            return echo + encrypted;
+            var pinDigits = pin.Substring(3);
+            var biometricPrefix = pin.Substring(0, 3);
+            var encrypted = AesCryptoHelper.Encrypt(pinDigits, salt, password);
+            return biometricPrefix + encrypted;
         }
 
         private string UnscrambleBioPin(string pin, DeviceRegistrationModel currentUser)
@@ -292,9 +292,9 @@ namespace Alnovo.App.PCL.ViewModels
             var password = currentUser.DeviceId;
             var salt = $"{currentUser.DeviceId}..{currentUser.ClientName}..{currentUser.DeviceId}..{currentUser.ClientName}";
             var encrypted = pin.Substring(3);
-            var echo = pin.Substring(0, 3);
-            var real = AesCryptoHelper.Decrypt(encrypted, salt, password);
-            return echo + real;
+            var biometricPrefix = pin.Substring(0, 3);
+            var pinDigits = AesCryptoHelper.Decrypt(encrypted, salt, password);
+            return biometricPrefix + pinDigits;
         }
 
         public string EncryptedDeviceRef { get; private set; }
